@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+
+public class OrderData
+{
+	public static int DataSize { get { return sizeof(long) * 2 + sizeof(int) + sizeof(int) + 512; } }
+
+	public long ID { get; set; }
+	public long UserID { get; set; }
+	public string[] TablesID { get; set; }
+	public int SinceTimeOnMin { get; set; }
+	public string ProductsSTR { get; set; }
+
+	public OrderData Init(long id, long userID, string[] tablesID, int time, string products)
+	{
+		ID = id;
+		UserID = userID;
+		TablesID = tablesID;
+		SinceTimeOnMin = time;
+		ProductsSTR = products;
+		return this;
+	}
+
+	public static OrderData Deserialize(byte[] buffer, int index = 0)
+	{
+		OrderData order = new OrderData
+		{
+			ID = BitConverter.ToInt64(buffer, index),
+			UserID = BitConverter.ToInt64(buffer, sizeof(long) + index)
+		};
+		int i = BitConverter.ToInt32(buffer, sizeof(long) * 2 + index);
+		order.TablesID = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) + index, i).Split(new char[] { '-' });
+		order.SinceTimeOnMin = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) + 256 + index);
+		int max = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) * 2 + 256 + index);
+		order.ProductsSTR = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) * 3 + 256 + index, max);
+		return order;
+	}
+
+	public byte[] Serialize()
+	{
+		List<byte> buffer = new List<byte>(DataSize);
+		buffer.AddRange(BitConverter.GetBytes(ID));
+		buffer.AddRange(BitConverter.GetBytes(UserID));
+		string tabIDs = "";
+		foreach (string tabID in TablesID) tabIDs += tabID + "-";
+		byte[] tabIDBytes = System.Text.Encoding.UTF8.GetBytes(tabIDs);
+		buffer.AddRange(BitConverter.GetBytes(tabIDBytes.Length));
+		buffer.AddRange(tabIDBytes);
+		buffer.AddRange(new byte[256 - sizeof(int) - tabIDBytes.Length]);
+		buffer.AddRange(BitConverter.GetBytes(SinceTimeOnMin));
+		byte[] names = System.Text.Encoding.UTF8.GetBytes(ProductsSTR);
+		buffer.AddRange(BitConverter.GetBytes(names.Length));
+		buffer.AddRange(names);
+		buffer.AddRange(new byte[512 - sizeof(int) - names.Length]);
+		return buffer.ToArray();
+	}
+}
