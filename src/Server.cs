@@ -690,7 +690,7 @@ public class Server : MonoBehaviour
                         {
                             //User Info
                             CopyBuffer(System.BitConverter.GetBytes((long)0), sendBuffer, 2);
-                            foreach (var node in leaderboard)
+                            foreach (Leaderboard.Node node in leaderboard)
                             {
                                 index++;
                                 if (node.UserID == userid)
@@ -706,7 +706,7 @@ public class Server : MonoBehaviour
                             int count = Mathf.Min(leaderboard.Count, 50);
                             index = CopyBuffer(System.BitConverter.GetBytes(count), sendBuffer, index);
 
-                            foreach (var node in leaderboard)
+                            foreach (Leaderboard.Node node in leaderboard)
                             {
                                 if (count < 1)
                                     return;
