@@ -25,6 +25,7 @@ public class Server : MonoBehaviour
     public static Dictionary<long, (int, int, string)> Listeners = new Dictionary<long, (int, int, string)>();
     public static Dictionary<int, Dictionary<int, long>> OnlineUsers = new Dictionary<int, Dictionary<int, long>>();
     public static Dictionary<int, List<int>> CheckedConnections = new Dictionary<int, List<int>>();
+    public static string IpLookupAddress = "https://ipwhois.app/json/";
 
     #region MonoBehaviour
 
@@ -191,7 +192,7 @@ public class Server : MonoBehaviour
                             UserData user = new UserData();
                             string password_2 = $"p_{UsersDatabase.GenerateCode(20)}";
                             string nickname = $"Guest_{UsersDatabase.GenerateCode(8)}";
-                            var response = await RequestAsync("https://ipwhois.app/json/" + ip);
+                            var response = await RequestAsync(IpLookupAddress + ip);
                             var ipInfo = JsonUtility.FromJson<IP_Info>(response);
                             System.Enum.TryParse(ipInfo.country_code, out CountryCode countryCode);
 

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,19 +17,20 @@ public sealed class StartedServer : IDisposable
     public readonly string Folder;
     public readonly StringBuilder Log = new StringBuilder();
     readonly Process process;
+    readonly Process lookup;
 
-    public StartedServer(string folder = null, params string[] arguments)
+    // The server, in the folder given or a new one, with the IP lookup stand-in answering from the table given.
+    public StartedServer(string folder = null, string lookupTable = "127.0.0.1 DE")
     {
         Folder = folder ?? Directory.CreateTempSubdirectory("program-").FullName;
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Start.dll"));
-        foreach (string argument in arguments)
-            start.ArgumentList.Add(argument);
-        process = Process.Start(start);
-        process.OutputDataReceived += (_, line) => { lock (Log) Log.AppendLine(line.Data); };
-        process.ErrorDataReceived += (_, line) => { lock (Log) Log.AppendLine(line.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        File.WriteAllText(Path.Combine(Folder, "lookup.txt"), lookupTable);
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string lookupAddress = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/json/";
+        free.Stop();
+        lookup = Run("IpLookup.dll", lookupAddress, "lookup.txt");
+        SpinWait.SpinUntil(() => { lock (Log) return Log.ToString().Contains("IP lookup stand-in at"); }, 30000);
+        process = Run("Start.dll", lookupAddress);
         for (var started = Stopwatch.StartNew(); ; )
         {
             using var probe = new Client(500);
@@ -41,12 +43,35 @@ public sealed class StartedServer : IDisposable
         }
     }
 
+    Process Run(string program, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program));
+        foreach (string argument in arguments)
+            start.ArgumentList.Add(argument);
+        var started = Process.Start(start);
+        started.OutputDataReceived += (_, line) => { lock (Log) Log.AppendLine(line.Data); };
+        started.ErrorDataReceived += (_, line) => { lock (Log) Log.AppendLine(line.Data); };
+        started.BeginOutputReadLine();
+        started.BeginErrorReadLine();
+        return started;
+    }
+
     // A client that has passed the version handshake.
     public Client Connect()
     {
         var client = new Client();
         Assert.Equal(new byte[] { (byte)SendMessageType.SetVersionResponse, 1 }, client.Request(Client.Message(ReceiveMessageType.CheckVersion, 0)));
         return client;
+    }
+
+    // A client signed in as a new guest, and its account.
+    public (Client, UserData) Guest()
+    {
+        var client = Connect();
+        byte[] reply = client.Request(Client.Message(ReceiveMessageType.Login, ProviderType.Guest));
+        Assert.Equal((byte)SendMessageType.Login, reply[0]);
+        return (client, UserData.Deserialize(reply, 1));
     }
 
     [DllImport("libc")]
@@ -57,6 +82,7 @@ public sealed class StartedServer : IDisposable
     {
         if (!process.HasExited)
             kill(process.Id, 15);
+        lookup.Kill();
         Assert.True(process.WaitForExit(10000), "the server did not stop on SIGTERM");
     }
 }
@@ -94,6 +120,9 @@ public sealed class Client : IDisposable
     }
 
     public void Send(byte[] datagram) => udp.Send(datagram, datagram.Length);
+
+    // An empty datagram: the server takes it as this client's disconnection.
+    public void Disconnect() => Send(new byte[0]);
 
     public byte[] Receive()
     {
