@@ -7,7 +7,7 @@ public class HandshakeTests
     {
         using var server = new StartedServer();
         using var accepted = server.Connect();
-        using var refused = new Client(1000);
+        using var refused = new Client();
         Assert.Equal(new byte[] { (byte)SendMessageType.SetVersionResponse, 0 }, refused.Request(Client.Message(ReceiveMessageType.CheckVersion, 7)));
 
         byte[] autoLogin = Client.Message(ReceiveMessageType.Login, ProviderType.Auto, 99L, "password");

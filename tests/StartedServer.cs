@@ -91,7 +91,7 @@ public sealed class Client : IDisposable
 {
     readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
 
-    public Client(int timeout = 3000)
+    public Client(int timeout = 5000)
     {
         udp.Connect(IPAddress.Loopback, 8565);
         udp.Client.ReceiveTimeout = timeout;
@@ -136,9 +136,11 @@ public sealed class Client : IDisposable
         return Receive();
     }
 
-    // The next datagram, or null when none comes within the timeout.
-    public byte[] ReceiveOrNull()
+    // The next datagram, or null when none comes within the time given.
+    public byte[] ReceiveOrNull(int milliseconds = 700)
     {
+        int timeout = udp.Client.ReceiveTimeout;
+        udp.Client.ReceiveTimeout = milliseconds;
         try
         {
             return Receive();
@@ -146,6 +148,10 @@ public sealed class Client : IDisposable
         catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut)
         {
             return null;
+        }
+        finally
+        {
+            udp.Client.ReceiveTimeout = timeout;
         }
     }
 
