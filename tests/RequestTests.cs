@@ -8,23 +8,7 @@ using static Client;
 
 public class RequestTests
 {
-    static BinaryReader Reader(byte[] reply, SendMessageType type)
-    {
-        Assert.Equal((byte)type, reply[0]);
-        return new BinaryReader(new MemoryStream(reply, 1, reply.Length - 1));
-    }
-
-    static string ReadString(BinaryReader reader) => Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32()));
-
-    static UserData UserInfo(Client client, long id, out bool online, out string server)
-    {
-        var reader = Reader(client.Request(Message(ReceiveMessageType.GetUserInfo, id)), SendMessageType.GetUserInfo);
-        online = reader.ReadBoolean();
-        server = ReadString(reader);
-        return UserData.Deserialize(reader.ReadBytes(UserData.DataSize));
-    }
-
-    static List<long> Friends(Client client, long id) => UserInfo(client, id, out _, out _).Friends;
+    static List<long> Friends(Client client, long id) => client.UserInfo(id, out _, out _).Friends;
 
     static void AssertNotice(Client client, SendMessageType type, long id) => Assert.Equal(id, Reader(client.Receive(), type).ReadInt64());
 
@@ -50,11 +34,11 @@ public class RequestTests
         Assert.Equal((guest.ID, guest.Nickname, guest.Level, true, "europe-1", (byte)guest.CountryCode),
             (friend.ReadInt64(), ReadString(friend), friend.ReadInt32(), friend.ReadBoolean(), ReadString(friend), friend.ReadByte()));
 
-        UserData info = UserInfo(asker, guest.ID, out bool online, out string serverName);
+        UserData info = asker.UserInfo(guest.ID, out bool online, out string serverName);
         Assert.Equal((true, "europe-1", guest.Nickname, "", ""), (online, serverName, info.Nickname, info.Login, info.Password));
 
         client.Disconnect();
-        UserInfo(asker, guest.ID, out online, out serverName);
+        asker.UserInfo(guest.ID, out online, out serverName);
         Assert.Equal((false, ""), (online, serverName));
     }
 
@@ -108,7 +92,7 @@ public class RequestTests
         Assert.Equal(new[] { userB.ID }, Friends(a, userA.ID));
 
         var (c, userC) = server.Guest();
-        UserData full = UserInfo(c, userC.ID, out _, out _);
+        UserData full = c.UserInfo(userC.ID, out _, out _);
         full.Friends = Enumerable.Range(1000, UserData.MaxFriendsCount).Select(id => (long)id).ToList();
         c.Send(Message(ReceiveMessageType.UpdateUser, full.Serialize()));
         b.Send(Message(ReceiveMessageType.FriendshipOffer, userB.ID, userC.ID));
@@ -146,7 +130,7 @@ public class RequestTests
         guest.Coin = 999;
         guest.Stats.KillCount = 5;
         client.Send(Message(ReceiveMessageType.UpdateUser, guest.Serialize()));
-        Assert.Equal(999, UserInfo(client, guest.ID, out _, out _).Coin);
+        Assert.Equal(999, client.UserInfo(guest.ID, out _, out _).Coin);
 
         foreach (LeaderboardType type in Enum.GetValues<LeaderboardType>())
         {

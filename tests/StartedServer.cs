@@ -155,5 +155,23 @@ public sealed class Client : IDisposable
         }
     }
 
+    // A reply of the type given, read past its first byte.
+    public static BinaryReader Reader(byte[] reply, SendMessageType type)
+    {
+        Assert.Equal((byte)type, reply[0]);
+        return new BinaryReader(new MemoryStream(reply, 1, reply.Length - 1));
+    }
+
+    public static string ReadString(BinaryReader reader) => Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32()));
+
+    // GetUserInfo's answer: the online flag, the server name and the account.
+    public UserData UserInfo(long id, out bool online, out string server)
+    {
+        var reader = Reader(Request(Message(ReceiveMessageType.GetUserInfo, id)), SendMessageType.GetUserInfo);
+        online = reader.ReadBoolean();
+        server = ReadString(reader);
+        return UserData.Deserialize(reader.ReadBytes(UserData.DataSize));
+    }
+
     public void Dispose() => udp.Dispose();
 }

@@ -134,8 +134,8 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
 			if (item == null) return;
 
 			Node cur = First;
-			while (cur.value.ratting < item.value.ratting) cur = cur.next;
-			cur = cur.previous;
+			while (cur != null && (cur == item || cur.value.ratting < item.value.ratting)) cur = cur.next;
+			cur = cur == null ? Last : cur.previous;
 
 			if (item == cur) return;
 
