@@ -69,9 +69,8 @@ public class FeedbacksDatabase : MonoBehaviour
 			}
 
 			DatabaseFile.SetLength(offset);
+			Write(BitConverter.GetBytes(count - 1), 0);
 		}
-
-		Write(BitConverter.GetBytes(count - 1), 0);
 	}
 	public static FeedbackData FindFeedback(long id)
 	{

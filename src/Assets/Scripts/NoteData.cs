@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public class NoteData
 {
-	public static int DataSize { get { return sizeof(ushort) * 3 + 512 + sizeof(int); } }
+	public static int DataSize { get { return sizeof(ushort) * 2 + sizeof(int) * 2 + 256 + 1024 + sizeof(bool) + sizeof(int) * 2 + 1024; } }
 
 	public ushort ID { get; set; }
 	public string Name { get; set; }
@@ -43,11 +43,11 @@ public class NoteData
 		note.Name = System.Text.Encoding.UTF8.GetString(buffer, sizeof(ushort) + sizeof(int) + index, nameLength);
 		int descrLength = BitConverter.ToInt32(buffer, sizeof(ushort) + sizeof(int) + 256 + index);
 		note.Description = System.Text.Encoding.UTF8.GetString(buffer, sizeof(ushort) + sizeof(int) * 2 + 256 + index, descrLength);
-		note.AlreadyHas = BitConverter.ToBoolean(buffer, sizeof(ushort) + sizeof(int) * 2 + 512 + index);
-		note.Count = BitConverter.ToUInt16(buffer, sizeof(ushort) + sizeof(int) * 2 + 512 + sizeof(int) + index);
+		note.AlreadyHas = BitConverter.ToBoolean(buffer, sizeof(ushort) + sizeof(int) * 2 + 256 + 1024 + index);
+		note.Count = BitConverter.ToUInt16(buffer, sizeof(ushort) + sizeof(int) * 2 + 256 + 1024 + sizeof(bool) + index);
 
 		if (note.Picture == null || note.Picture.Length < 1024) note.Picture = new byte[1024]; 
-		Buffer.BlockCopy(buffer, sizeof(ushort) * 2 + sizeof(int) * 2 + 512 + index, note.Picture, 0, sizeof(byte) * 1024);
+		Buffer.BlockCopy(buffer, sizeof(ushort) * 2 + sizeof(int) * 2 + 256 + 1024 + sizeof(bool) + sizeof(int) * 2 + index, note.Picture, 0, sizeof(byte) * 1024);
 		return note;
 	}
 
@@ -58,15 +58,15 @@ public class NoteData
 		byte[] name = System.Text.Encoding.UTF8.GetBytes(Name);
 		buffer.AddRange(BitConverter.GetBytes(name.Length));
 		buffer.AddRange(name);
-		buffer.AddRange(new byte[256 - sizeof(int) - name.Length]);
+		buffer.AddRange(new byte[256 - name.Length]);
 		byte[] description = System.Text.Encoding.UTF8.GetBytes(Description);
 		buffer.AddRange(BitConverter.GetBytes(description.Length));
 		buffer.AddRange(description);
-		buffer.AddRange(new byte[256 - sizeof(int) - description.Length]);
+		buffer.AddRange(new byte[1024 - description.Length]);
 		buffer.AddRange(BitConverter.GetBytes(AlreadyHas));
 		buffer.AddRange(BitConverter.GetBytes(Count));
 		buffer.AddRange(new byte[sizeof(int) * 2]);
-		buffer.AddRange(Picture);
+		buffer.AddRange(Picture ?? new byte[1024]);
 		
 		return buffer.ToArray();
 	}

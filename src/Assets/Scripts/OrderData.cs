@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public class OrderData
 {
-	public static int DataSize { get { return sizeof(long) * 2 + sizeof(int) + sizeof(int) + 512; } }
+	public static int DataSize { get { return sizeof(long) * 2 + sizeof(int) + 256 + sizeof(int) + 512; } }
 
 	public long ID { get; set; }
 	public long UserID { get; set; }
@@ -29,7 +29,7 @@ public class OrderData
 			UserID = BitConverter.ToInt64(buffer, sizeof(long) + index)
 		};
 		int i = BitConverter.ToInt32(buffer, sizeof(long) * 2 + index);
-		order.TablesID = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) + index, i).Split(new char[] { '-' });
+		order.TablesID = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) + index, i).Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 		order.SinceTimeOnMin = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) + 256 + index);
 		int max = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) * 2 + 256 + index);
 		order.ProductsSTR = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) * 3 + 256 + index, max);
@@ -46,7 +46,7 @@ public class OrderData
 		byte[] tabIDBytes = System.Text.Encoding.UTF8.GetBytes(tabIDs);
 		buffer.AddRange(BitConverter.GetBytes(tabIDBytes.Length));
 		buffer.AddRange(tabIDBytes);
-		buffer.AddRange(new byte[256 - sizeof(int) - tabIDBytes.Length]);
+		buffer.AddRange(new byte[256 - tabIDBytes.Length]);
 		buffer.AddRange(BitConverter.GetBytes(SinceTimeOnMin));
 		byte[] names = System.Text.Encoding.UTF8.GetBytes(ProductsSTR);
 		buffer.AddRange(BitConverter.GetBytes(names.Length));

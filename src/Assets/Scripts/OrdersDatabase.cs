@@ -31,9 +31,8 @@ public class OrdersDatabase : MonoBehaviour
 			}
 
 			DatabaseFile.SetLength(offset);
+			Write(BitConverter.GetBytes(count - 1), 0);
 		}
-
-		Write(BitConverter.GetBytes(count - 1), 0);
 	}
 	public static OrderData FindOrder(long id)
 	{

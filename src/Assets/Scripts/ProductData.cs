@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public class ProductData
 {
-	public static int DataSize { get { return sizeof(ushort) * 2 + sizeof(int) + 256 + sizeof(int) + sizeof(int) + 1024; } }
+	public static int DataSize { get { return sizeof(ushort) + sizeof(int) + 256 + sizeof(int) + sizeof(int) + 1024; } }
 
 	public ushort ID { get; set; }
 	public string Name { get; set; }
@@ -54,11 +54,11 @@ public class ProductData
 		byte[] name = System.Text.Encoding.UTF8.GetBytes(Name);
 		buffer.AddRange(BitConverter.GetBytes(name.Length));
 		buffer.AddRange(name);
-		buffer.AddRange(new byte[256 - sizeof(int) - name.Length]);
+		buffer.AddRange(new byte[256 - name.Length]);
 
 		buffer.AddRange(BitConverter.GetBytes(Category));
 		buffer.AddRange(BitConverter.GetBytes(Group));
-		buffer.AddRange(Picture);
+		buffer.AddRange(Picture ?? new byte[1024]);
 
 		return buffer.ToArray();
 	}

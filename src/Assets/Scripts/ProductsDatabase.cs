@@ -55,9 +55,8 @@ public class ProductsDatabase : MonoBehaviour
 			}
 
 			DatabaseFile.SetLength(offset);
+			Write(BitConverter.GetBytes(count - 1), 0);
 		}
-
-		Write(BitConverter.GetBytes(count - 1), 0);
 	}
 	public static ProductData FindProduct(ushort id)
 	{
@@ -73,14 +72,14 @@ public class ProductsDatabase : MonoBehaviour
 		int count = Count;
 
 		if (count == 0) return -1;
-		if (id == BitConverter.ToInt32(Read(sizeof(int), sizeof(int)), 0) && count >= 1) return sizeof(int);
+		if (id == BitConverter.ToUInt16(Read(sizeof(int), sizeof(ushort)), 0) && count >= 1) return sizeof(int);
 
 		int left = 0;
 		int right = count - 1;
 		int mid = (left + right) / 2;
-		while (id != BitConverter.ToInt32(Read(sizeof(int) + mid * ProductData.DataSize, sizeof(int)), 0))
+		while (id != BitConverter.ToUInt16(Read(sizeof(int) + mid * ProductData.DataSize, sizeof(ushort)), 0))
 		{
-			if (id < BitConverter.ToInt32(Read(sizeof(int) + mid * ProductData.DataSize, sizeof(int)), 0)) right = mid - 1;
+			if (id < BitConverter.ToUInt16(Read(sizeof(int) + mid * ProductData.DataSize, sizeof(ushort)), 0)) right = mid - 1;
 			else left = mid + 1;
 
 			if (left > right) return -1;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public class UserData
 {
-	public static int DataSize { get { return sizeof(long) + sizeof(int) + 256 + sizeof(int) + 256 + sizeof(int) + 256 + sizeof(ushort) + sizeof(byte); } }
+	public static int DataSize { get { return sizeof(long) + sizeof(int) + 256 + sizeof(int) + 256 + sizeof(int) + 256 + 256 + 256 - sizeof(int) + 256; } }
 
 	public long ID { get; set; }
 	public string Email { get; set; }
@@ -36,10 +36,10 @@ public class UserData
 		length = BitConverter.ToInt32(buffer, sizeof(long) + sizeof(int) * 2 + 256 * 2 + index);
 		user.Password = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) * 3 + 256 * 2 + index, length);
 
-		user.CardsID = new ushort[(256 - sizeof(int)) / sizeof(ushort)];
-		for (int i = 0; i < (256 - sizeof(int)) / sizeof(ushort); i++) user.CardsID[i] = BitConverter.ToUInt16(buffer, sizeof(long) + sizeof(int) * 3 + 256 * 3 + i * sizeof(ushort) + index);
+		user.CardsID = new ushort[BitConverter.ToInt32(buffer, sizeof(long) + sizeof(int) * 3 + 256 * 3 + index)];
+		for (int i = 0; i < user.CardsID.Length; i++) user.CardsID[i] = BitConverter.ToUInt16(buffer, sizeof(long) + sizeof(int) * 3 + 256 * 4 + i * sizeof(ushort) + index);
 
-		user.Privilege = buffer[sizeof(long) + sizeof(int) * 3 + 256 * 4 + index];
+		user.Privilege = buffer[sizeof(long) + sizeof(int) * 2 + 256 * 5 + index];
 
 		return user;
 	}
@@ -51,15 +51,15 @@ public class UserData
 		byte[] email = System.Text.Encoding.UTF8.GetBytes(Email);
 		buffer.AddRange(BitConverter.GetBytes(email.Length));
 		buffer.AddRange(email);
-		buffer.AddRange(new byte[256 - sizeof(int) - email.Length]);
+		buffer.AddRange(new byte[256 - email.Length]);
 		byte[] u_name = System.Text.Encoding.UTF8.GetBytes(U_Name);
 		buffer.AddRange(BitConverter.GetBytes(u_name.Length));
 		buffer.AddRange(u_name);
-		buffer.AddRange(new byte[256 - sizeof(int) - u_name.Length]);
+		buffer.AddRange(new byte[256 - u_name.Length]);
 		byte[] password = System.Text.Encoding.UTF8.GetBytes(Password);
 		buffer.AddRange(BitConverter.GetBytes(password.Length));
 		buffer.AddRange(password);
-		buffer.AddRange(new byte[256 - sizeof(int) - password.Length]);
+		buffer.AddRange(new byte[256 - password.Length]);
 		byte[] count = new byte[256];
 		Buffer.BlockCopy(BitConverter.GetBytes(CardsID.Length), 0, count, 0, sizeof(int));
 		buffer.AddRange(count);

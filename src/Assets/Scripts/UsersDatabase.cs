@@ -69,9 +69,8 @@ public class UsersDatabase : MonoBehaviour
 			}
 
 			DatabaseFile.SetLength(offset);
+			Write(BitConverter.GetBytes(count - 1), 0);
 		}
-
-		Write(BitConverter.GetBytes(count - 1), 0);
 	}
 	public static UserData FindUser(long id)
 	{

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 public class VisitData
 {
-	public static int DataSize { get { return sizeof(long) * 2 + sizeof(int)*2 + 512; } }
+	public static int DataSize { get { return sizeof(long) * 2 + sizeof(int)*2 + 256 * 2 + 512; } }
 
 	public long ID { get; set; }
 	public string GuestName { get; set; }
@@ -41,12 +41,12 @@ public class VisitData
 		};
 		int size = BitConverter.ToInt32(buffer, sizeof(long) + index);
 		visit.GuestName = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + index, size);
-		int size2 = BitConverter.ToInt32(buffer, sizeof(long) + sizeof(int) * 2 + 256 + index);
-		visit.GuestPhoneNumber = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) * 4 + 256 + index, size2);
-		int size3 = BitConverter.ToInt32(buffer, sizeof(long) + sizeof(int) * 3 + 256 * 2 + index);
-		visit.OtherInformation = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) * 5 + 256 * 2 + index, size3);
-		visit.Timestamp = BitConverter.ToInt64(buffer, sizeof(long) + sizeof(int) * 3 + 512 + index);
-		visit.WillStayTimeOnMin = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) * 3 + 512 + index);
+		int size2 = BitConverter.ToInt32(buffer, sizeof(long) + 256 + index);
+		visit.GuestPhoneNumber = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + 256 + index, size2);
+		int size3 = BitConverter.ToInt32(buffer, sizeof(long) + 256 * 2 + index);
+		visit.OtherInformation = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + 256 * 2 + index, size3);
+		visit.Timestamp = BitConverter.ToInt64(buffer, sizeof(long) + 512 * 2 + index);
+		visit.WillStayTimeOnMin = BitConverter.ToInt32(buffer, sizeof(long) * 2 + 512 * 2 + index);
 
 		return visit;
 	}

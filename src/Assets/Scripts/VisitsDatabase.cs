@@ -68,9 +68,8 @@ public class VisitsDatabase : MonoBehaviour
 			}
 
 			DatabaseFile.SetLength(offset);
+			Write(BitConverter.GetBytes(count - 1), 0);
 		}
-
-		Write(BitConverter.GetBytes(count - 1), 0);
 	}
 	public static VisitData FindVisit(long id)
 	{
