@@ -92,4 +92,36 @@ public class LeaderboardTests
         Assert.Equal($"1:5 {userA.ID}-5-{userA.Nickname}-DE {userB.ID}-3-{userB.Nickname}-DE", Board(client, LeaderboardType.Weakly));
         Assert.Contains($"\"Time_Day\":{today}", File.ReadAllText(Path.Combine(folder, "PlayerPrefs.json")));
     }
+
+    [Fact]
+    public void AGuestWhoSignsInToAnotherAccountLeavesTheBoardsAndTheDaysTurnStillRuns()
+    {
+        string folder;
+        UserData zed;
+        using (var server = new StartedServer())
+        {
+            var (first, account) = server.Guest();
+            first.Request(Message(ReceiveMessageType.Login, ProviderType.Register, account.ID, "Zed", "zed", "pw"));
+            first.Disconnect();
+            var (client, guest) = server.Guest();
+            SetKills(client, guest, 3);
+            Assert.Equal($"1:3 {guest.ID}-3-{guest.Nickname}-DE", Board(client, LeaderboardType.AllTime));
+            zed = UserData.Deserialize(client.Request(Message(ReceiveMessageType.Login, ProviderType.Login, "zed", "pw")), 1);
+            foreach (LeaderboardType type in Enum.GetValues<LeaderboardType>())
+                Assert.Equal("0:0", Board(client, type));
+            SetKills(client, zed, 2);
+            Assert.Equal($"1:2 {zed.ID}-2-Zed-DE", Board(client, LeaderboardType.Daily));
+            folder = server.Folder;
+        }
+
+        int today = DateTime.Now.TimeToUnix() / 86400;
+        File.WriteAllText(Path.Combine(folder, "PlayerPrefs.json"), $"{{\"Time_Day\":{today - 1}}}");
+        using var restarted = new StartedServer(folder);
+        var (asker, _) = restarted.Guest();
+        Assert.Equal(zed.ID, UserData.Deserialize(asker.Request(Message(ReceiveMessageType.Login, ProviderType.Login, "zed", "pw")), 1).ID);
+        UserData rewarded = UserData.Deserialize(Reader(asker.Receive(), SendMessageType.UpdateUser).ReadBytes(UserData.DataSize));
+        Assert.Equal(new[] { RewardType.Leaderboard_Daily_1 }, rewarded.Rewards);
+        Assert.Equal("0:0", Board(asker, LeaderboardType.Daily));
+        Assert.Contains($"\"Time_Day\":{today}", File.ReadAllText(Path.Combine(folder, "PlayerPrefs.json")));
+    }
 }

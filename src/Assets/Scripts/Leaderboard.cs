@@ -34,6 +34,14 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
 		node.ratting += value;
 		listSortedByRatting.SortWhere(userid);
 	}
+	public void Remove(long userid)
+	{
+		Node node = FindByUserID(userid);
+		if (node == null) return;
+
+		listSortedByUserIDs.Remove(node);
+		listSortedByRatting.Remove(userid);
+	}
 	public int GetRatting(long userid)
 	{
 		return FindByUserID(userid)?.ratting ?? 0;
@@ -162,6 +170,18 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
 			cur.next = item;
 			if (item.next == null) Last = item;
 			else item.next.previous = item;
+		}
+
+		public void Remove(long userid)
+		{
+			Node item = FindByUserID(userid);
+			if (item == null) return;
+
+			if (item.previous != null) item.previous.next = item.next;
+			else First = item.next;
+			if (item.next != null) item.next.previous = item.previous;
+			else Last = item.previous;
+			Count--;
 		}
 
 		private Node FindByUserID(long userid)

@@ -69,6 +69,10 @@ public class UsersDatabase : MonoBehaviour
             Write(BitConverter.GetBytes(count - 1), 0);
         }
         sortedList.Remove(id);
+        LeaderboardsDatabase.DailyLeaderboard.Remove(id);
+        LeaderboardsDatabase.WeeklyLeaderboard.Remove(id);
+        LeaderboardsDatabase.SeasonlyLeaderboard.Remove(id);
+        LeaderboardsDatabase.AllTimeLeaderboard.Remove(id);
     }
     public static List<UserData> FindUsersByName(string name, params long[] ignoreIDs)
     {
