@@ -77,6 +77,10 @@ public class StoresTests : IDisposable
         OrdersDatabase.AddOrder(second);
         Assert.Equivalent(first, OrdersDatabase.FindOrder(first.ID), true);
         Assert.Equivalent(second, OrdersDatabase.GetOrder(1), true);
+
+        var large = new OrderData().Init(OrdersDatabase.GenerateID, 3, new[] { "T3" }, 5, new string('Ж', 300));
+        OrdersDatabase.AddOrder(large);
+        Assert.Equal(new string('Ж', 254), OrdersDatabase.FindOrder(large.ID).ProductsSTR);
     }
 
     [Fact]
@@ -103,6 +107,11 @@ public class StoresTests : IDisposable
         second.OtherInformation = "Birthday";
         VisitsDatabase.UpdateVisit(second);
         Assert.Equivalent(second, VisitsDatabase.GetVisit(1), true);
+
+        var lengthy = new VisitData().Init(VisitsDatabase.GenerateID, new string('Ж', 130), "+700800900", new string('Ж', 300), 0L, 30);
+        VisitsDatabase.AddVisit(lengthy);
+        VisitData found = VisitsDatabase.FindVisit(lengthy.ID);
+        Assert.Equal((new string('Ж', 126), new string('Ж', 254)), (found.GuestName, found.OtherInformation));
     }
 
     [Fact]
@@ -121,6 +130,11 @@ public class StoresTests : IDisposable
 
         Assert.Equal(second.Serialize(), Serialization_Deserialization.SerializeFeedback(second));
         Assert.Equivalent(second, Serialization_Deserialization.DeserializeFeedback(second.Serialize()));
+
+        var third = new FeedbackData().Init(FeedbacksDatabase.GenerateID, user.ID, 1, new string('Ж', 130));
+        FeedbacksDatabase.AddFeedback(third);
+        Assert.Equal(new string('Ж', 126), FeedbacksDatabase.FindFeedback(third.ID).Message);
+        Assert.Equal(third.Serialize(), Serialization_Deserialization.SerializeFeedback(third));
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public class FeedbackData
 		buffer.AddRange(BitConverter.GetBytes(ID));
 		buffer.AddRange(BitConverter.GetBytes(UserID));
 		buffer.AddRange(BitConverter.GetBytes(Star));
-		byte[] message = System.Text.Encoding.UTF8.GetBytes(Message);
+		byte[] message = Message.ToUTF8(256 - sizeof(int));
 		buffer.AddRange(BitConverter.GetBytes(message.Length));
 		buffer.AddRange(message);
 		buffer.AddRange(new byte[256 - sizeof(int) - message.Length]);

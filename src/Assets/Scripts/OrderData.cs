@@ -43,12 +43,12 @@ public class OrderData
 		buffer.AddRange(BitConverter.GetBytes(UserID));
 		string tabIDs = "";
 		foreach (string tabID in TablesID) tabIDs += tabID + "-";
-		byte[] tabIDBytes = System.Text.Encoding.UTF8.GetBytes(tabIDs);
+		byte[] tabIDBytes = tabIDs.ToUTF8(256);
 		buffer.AddRange(BitConverter.GetBytes(tabIDBytes.Length));
 		buffer.AddRange(tabIDBytes);
 		buffer.AddRange(new byte[256 - tabIDBytes.Length]);
 		buffer.AddRange(BitConverter.GetBytes(SinceTimeOnMin));
-		byte[] names = System.Text.Encoding.UTF8.GetBytes(ProductsSTR);
+		byte[] names = ProductsSTR.ToUTF8(512 - sizeof(int));
 		buffer.AddRange(BitConverter.GetBytes(names.Length));
 		buffer.AddRange(names);
 		buffer.AddRange(new byte[512 - sizeof(int) - names.Length]);

@@ -23,7 +23,7 @@ public static class Serialization_Deserialization
 		buffer.AddRange(BitConverter.GetBytes(feedback.ID));
 		buffer.AddRange(BitConverter.GetBytes(feedback.UserID));
 		buffer.AddRange(BitConverter.GetBytes(feedback.Star));
-		byte[] message = System.Text.Encoding.UTF8.GetBytes(feedback.Message);
+		byte[] message = feedback.Message.ToUTF8(256 - sizeof(int));
 		buffer.AddRange(BitConverter.GetBytes(message.Length));
 		buffer.AddRange(message);
 		buffer.AddRange(new byte[256 - sizeof(int) - message.Length]);

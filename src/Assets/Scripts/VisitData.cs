@@ -55,15 +55,15 @@ public class VisitData
 	{
 		List<byte> buffer = new List<byte>(DataSize);
 		buffer.AddRange(BitConverter.GetBytes(ID));
-		byte[] email = System.Text.Encoding.UTF8.GetBytes(GuestName);
+		byte[] email = GuestName.ToUTF8(256 - sizeof(int));
 		buffer.AddRange(BitConverter.GetBytes(email.Length));
 		buffer.AddRange(email);
 		buffer.AddRange(new byte[256 - sizeof(int) - email.Length]);
-		byte[] u_name = System.Text.Encoding.UTF8.GetBytes(GuestPhoneNumber);
+		byte[] u_name = GuestPhoneNumber.ToUTF8(256 - sizeof(int));
 		buffer.AddRange(BitConverter.GetBytes(u_name.Length));
 		buffer.AddRange(u_name);
 		buffer.AddRange(new byte[256 - sizeof(int) - u_name.Length]);
-		byte[] password = System.Text.Encoding.UTF8.GetBytes(OtherInformation);
+		byte[] password = OtherInformation.ToUTF8(512 - sizeof(int));
 		buffer.AddRange(BitConverter.GetBytes(password.Length));
 		buffer.AddRange(password);
 		buffer.AddRange(new byte[512 - sizeof(int) - password.Length]);
