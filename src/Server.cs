@@ -265,7 +265,7 @@ public class Server : MonoBehaviour
 
                             UserData user_2 = UsersDatabase.FindUser(userid_3);
 
-                            if (user_2 != null)
+                            if (user_2 != null && IsSignedIn(host, connection, userid_3))
                             {
                                 size_4 = System.BitConverter.ToInt32(buffer, index_4);
                                 index_4 += 4;
@@ -440,7 +440,7 @@ public class Server : MonoBehaviour
                     Debug.Log(userid);
                     UserData user = UsersDatabase.FindUser(userid);
                     Debug.Log(user);
-                    if (user != null)
+                    if (user != null && IsSignedIn(host, connection, userid))
                     {
                         int index = 0;
                         sendBuffer[index++] = (byte)SendMessageType.GetFreeCoinResponse;
@@ -506,7 +506,7 @@ public class Server : MonoBehaviour
                     UserData user1 = UsersDatabase.FindUser(id1);
                     UserData user2 = UsersDatabase.FindUser(id2);
 
-                    if (user1 != null && user2 != null
+                    if (user1 != null && user2 != null && IsSignedIn(host, connection, id1)
                         && user1.Friends.Count < UserData.MaxFriendsCount
                         && user2.Friends.Count < UserData.MaxFriendsCount
                         && id1 != id2
@@ -539,7 +539,7 @@ public class Server : MonoBehaviour
                     UserData user1 = UsersDatabase.FindUser(id1);
                     UserData user2 = UsersDatabase.FindUser(id2);
 
-                    if (user1 != null && user2 != null
+                    if (user1 != null && user2 != null && IsSignedIn(host, connection, id1)
                         && user1.Friends.Contains(-id2)
                         && user2.Friends.Count < UserData.MaxFriendsCount)
                     {
@@ -583,7 +583,7 @@ public class Server : MonoBehaviour
                     UserData user1 = UsersDatabase.FindUser(id1);
                     UserData user2 = UsersDatabase.FindUser(id2);
 
-                    if (user1 != null)
+                    if (user1 != null && IsSignedIn(host, connection, id1))
                     {
                         user1.Friends.Remove(-id2);
                         UsersDatabase.UpdateUser(user1);
@@ -601,7 +601,7 @@ public class Server : MonoBehaviour
                     UserData user1 = UsersDatabase.FindUser(id1);
                     UserData user2 = UsersDatabase.FindUser(id2);
 
-                    if (user1 != null && user2 != null)
+                    if (user1 != null && user2 != null && IsSignedIn(host, connection, id1))
                     {
                         user1.Friends.Remove(id2);
                         user2.Friends.Remove(id1);
@@ -635,8 +635,9 @@ public class Server : MonoBehaviour
                 {
                     UserData user = UserData.Deserialize(buffer, 1);
                     var user_1 = UsersDatabase.FindUser(user.ID);
-                    if (user_1 != null)
+                    if (user_1 != null && IsSignedIn(host, connection, user.ID))
                     {
+                        user.LastActionTime = System.DateTime.Now;
                         LeaderboardsDatabase.AddRatting(user.ID, user.Stats.KillCount - user_1.Stats.KillCount);
                         UsersDatabase.UpdateUser(user);
                     }
@@ -851,6 +852,9 @@ public class Server : MonoBehaviour
         if (onlineUsers.ContainsKey(conid))
             Logout(onlineUsers[conid]);
 
+        if (Listeners.ContainsKey(user.ID))
+            Logout(user.ID);
+
         if (user != null)
         {
             int index = 0;
@@ -974,7 +978,7 @@ public class Server : MonoBehaviour
     public async Task<string> RequestAsync(string url)
     {
         var api = WebRequest.Create(url).GetResponseAsync();
-        var response = await api;
+        using var response = await api;
         var block = new byte[1024];
         int readbyte;
 
@@ -1050,6 +1054,12 @@ public class Server : MonoBehaviour
         }
 
         list.Insert(FindIndexForConID(), con);
+    }
+
+    // Whether the account is the one signed in on this connection.
+    static bool IsSignedIn(int host, int con, long userid)
+    {
+        return OnlineUsers[host].TryGetValue(con, out long id) && id == userid;
     }
 
     static bool CheckConnection(int host, int con)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using static Client;
 
@@ -123,5 +124,46 @@ public class LeaderboardTests
         Assert.Equal(new[] { RewardType.Leaderboard_Daily_1 }, rewarded.Rewards);
         Assert.Equal("0:0", Board(asker, LeaderboardType.Daily));
         Assert.Contains($"\"Time_Day\":{today}", File.ReadAllText(Path.Combine(folder, "PlayerPrefs.json")));
+    }
+
+    [Fact]
+    public void TheDaysTurnRemovesRandomAccountsIdleForFourWeeksAndKeepsEightRewards()
+    {
+        string folder;
+        UserData player, idle, active;
+        using (var server = new StartedServer())
+        {
+            Client client;
+            (client, player) = server.Guest();
+            (_, idle) = server.Guest();
+            (_, active) = server.Guest();
+            player.Rewards = Enumerable.Repeat(RewardType.Leaderboard_Weekly_3, 8).ToList();
+            SetKills(client, player, 1);
+            client.UserInfo(player.ID, out _, out _);
+            folder = server.Folder;
+        }
+
+        string file = Path.Combine(folder, "UsersDatabase.mdl");
+        byte[] records = File.ReadAllBytes(file);
+        foreach (var (account, days) in new[] { (idle, 29), (active, 1) })
+        {
+            int offset = 16 + (int)(account.ID - 1) * UserData.DataSize;
+            UserData stored = UserData.Deserialize(records, offset);
+            stored.Provider = ProviderType.Random;
+            stored.LastActionTime = DateTime.Now.AddDays(-days);
+            stored.Serialize().CopyTo(records, offset);
+        }
+        File.WriteAllBytes(file, records);
+        int today = DateTime.Now.TimeToUnix() / 86400;
+        string prefs = Path.Combine(folder, "PlayerPrefs.json");
+        File.WriteAllText(prefs, $"{{\"Time_Day\":{today - 1}}}");
+
+        using var restarted = new StartedServer(folder);
+        Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(prefs).Contains($"\"Time_Day\":{today}"), 5000));
+        using var asker = restarted.Connect();
+        Assert.Equal(Enumerable.Repeat(RewardType.Leaderboard_Weekly_3, 8), asker.UserInfo(player.ID, out _, out _).Rewards);
+        Assert.Equal(active.ID, asker.UserInfo(active.ID, out _, out _).ID);
+        asker.Send(Message(ReceiveMessageType.GetUserInfo, idle.ID));
+        Assert.Null(asker.ReceiveOrNull());
     }
 }

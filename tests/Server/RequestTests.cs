@@ -20,6 +20,10 @@ public class RequestTests
         byte[] request = Message(ReceiveMessageType.GetFreeCoin, guest.ID);
         Assert.Equal(guest.Coin + 10, UserData.Deserialize(Reader(client.Request(request), SendMessageType.GetFreeCoinResponse).ReadBytes(UserData.DataSize)).Coin);
         Assert.Equal(guest.Coin + 10, UserData.Deserialize(Reader(client.Request(request), SendMessageType.GetFreeCoinResponse).ReadBytes(UserData.DataSize)).Coin);
+
+        var (other, _) = server.Guest();
+        other.Send(request);
+        Assert.Null(other.ReceiveOrNull());
     }
 
     [Fact]
@@ -72,6 +76,9 @@ public class RequestTests
         using var server = new StartedServer();
         var (a, userA) = server.Guest();
         var (b, userB) = server.Guest();
+
+        b.Send(Message(ReceiveMessageType.FriendshipOffer, userA.ID, userB.ID));
+        Assert.Null(b.ReceiveOrNull());
 
         a.Send(Message(ReceiveMessageType.FriendshipOffer, userA.ID, userB.ID));
         AssertNotice(b, SendMessageType.FriendshipOffer, userA.ID);
@@ -131,6 +138,11 @@ public class RequestTests
         guest.Stats.KillCount = 5;
         client.Send(Message(ReceiveMessageType.UpdateUser, guest.Serialize()));
         Assert.Equal(999, client.UserInfo(guest.ID, out _, out _).Coin);
+
+        var (other, _) = server.Guest();
+        guest.Coin = 1;
+        other.Send(Message(ReceiveMessageType.UpdateUser, guest.Serialize()));
+        Assert.Equal(999, other.UserInfo(guest.ID, out _, out _).Coin);
 
         foreach (LeaderboardType type in Enum.GetValues<LeaderboardType>())
         {

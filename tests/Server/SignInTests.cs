@@ -34,6 +34,9 @@ public class SignInTests
         using var client = server.Connect();
         Assert.Equal(Error(SignError.InvalidCredentials), client.Request(Message(ReceiveMessageType.Login, ProviderType.Auto, guest.ID, "wrong")));
         Assert.Equal(guest.Nickname, Account(client.Request(Message(ReceiveMessageType.Login, ProviderType.Auto, guest.ID, guest.Password))).Nickname);
+
+        using var second = server.Connect();
+        Assert.Equal(guest.Nickname, Account(second.Request(Message(ReceiveMessageType.Login, ProviderType.Auto, guest.ID, guest.Password))).Nickname);
     }
 
     [Fact]
@@ -46,6 +49,13 @@ public class SignInTests
 
         var (other, otherGuest) = server.Guest();
         Assert.Equal(Error(SignError.UsedLogin), other.Request(Message(ReceiveMessageType.Login, ProviderType.Register, otherGuest.ID, "Ann", "anna", "x")));
+
+        other.Send(Message(ReceiveMessageType.Login, ProviderType.Register, guest.ID, "Eve", "eve", "x"));
+        Assert.Null(other.ReceiveOrNull());
+        Assert.Equal("Anna", other.UserInfo(guest.ID, out _, out _).Nickname);
+
+        string longNickname = new string('Ж', 30);
+        Assert.Equal(longNickname.Substring(0, 23), Account(other.Request(Message(ReceiveMessageType.Login, ProviderType.Register, otherGuest.ID, longNickname, "zhenya", "x"))).Nickname);
     }
 
     [Fact]

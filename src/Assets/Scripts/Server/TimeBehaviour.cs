@@ -39,7 +39,7 @@ public class TimeBehaviour : MonoBehaviour
                     }
                     else if (user.Provider == ProviderType.Random)
                     {
-                        if ((DateTime.Now - user.LastActionTime).TotalSeconds > 40320)
+                        if ((DateTime.Now - user.LastActionTime).TotalMinutes > 40320)
                         {
                             usersToRemove.Add(user.ID);
                         }

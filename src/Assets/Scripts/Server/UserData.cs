@@ -158,7 +158,7 @@ public class UserData
         bytes.AddRange(BitConverter.GetBytes(lenBytes.Length));
         bytes.AddRange(lenBytes);
         bytes.AddRange(new byte[46 - lenBytes.Length]);
-        lenBytes = System.Text.Encoding.UTF8.GetBytes(Nickname);
+        lenBytes = Nickname.ToUTF8(46);
         bytes.AddRange(BitConverter.GetBytes(lenBytes.Length));
         bytes.AddRange(lenBytes);
         bytes.AddRange(new byte[46 - lenBytes.Length]);
@@ -166,7 +166,7 @@ public class UserData
         bytes.AddRange(BitConverter.GetBytes(Rubin));
         bytes.AddRange(BitConverter.GetBytes(Level));
         bytes.AddRange(BitConverter.GetBytes(Xp));
-        bytes.AddRange(BitConverter.GetBytes(DateTime.Now.TimeToUnix()));
+        bytes.AddRange(BitConverter.GetBytes(LastActionTime.TimeToUnix()));
         bytes.AddRange(BitConverter.GetBytes(LastGetFreeCoinTime.TimeToUnix()));
         bytes.AddRange(BitConverter.GetBytes(Friends.Count));
         for (int i = 0; i < Friends.Count; i++)
@@ -191,12 +191,13 @@ public class UserData
         bytes.AddRange(BitConverter.GetBytes(Stats.DeadCount));
         bytes.AddRange(BitConverter.GetBytes(Stats.GameTime));
         bytes.Add((byte)CountryCode);
-        bytes.AddRange(BitConverter.GetBytes(Rewards.Count));
-        for (int i = 0; i < Rewards.Count; i++)
+        int rewardsCount = Math.Min(Rewards.Count, 8);
+        bytes.AddRange(BitConverter.GetBytes(rewardsCount));
+        for (int i = 0; i < rewardsCount; i++)
         {
             bytes.Add((byte)Rewards[i]);
         }
-        bytes.AddRange(new byte[8 - Rewards.Count]);
+        bytes.AddRange(new byte[8 - rewardsCount]);
         bytes.Add((byte)DailyBonus);
         bytes.AddRange(Quests);
         bytes.AddRange(Cases);
