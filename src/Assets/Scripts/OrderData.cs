@@ -28,11 +28,11 @@ public class OrderData
 			ID = BitConverter.ToInt64(buffer, index),
 			UserID = BitConverter.ToInt64(buffer, sizeof(long) + index)
 		};
-		int i = BitConverter.ToInt32(buffer, sizeof(long) * 2 + index);
-		order.TablesID = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) + index, i).Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+		int tablesLength = BitConverter.ToInt32(buffer, sizeof(long) * 2 + index);
+		order.TablesID = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) + index, tablesLength).Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 		order.SinceTimeOnMin = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) + 256 + index);
-		int max = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) * 2 + 256 + index);
-		order.ProductsSTR = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) * 3 + 256 + index, max);
+		int productsLength = BitConverter.ToInt32(buffer, sizeof(long) * 2 + sizeof(int) * 2 + 256 + index);
+		order.ProductsSTR = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) * 2 + sizeof(int) * 3 + 256 + index, productsLength);
 		return order;
 	}
 
@@ -48,10 +48,10 @@ public class OrderData
 		buffer.AddRange(tabIDBytes);
 		buffer.AddRange(new byte[256 - tabIDBytes.Length]);
 		buffer.AddRange(BitConverter.GetBytes(SinceTimeOnMin));
-		byte[] names = ProductsSTR.ToUTF8(512 - sizeof(int));
-		buffer.AddRange(BitConverter.GetBytes(names.Length));
-		buffer.AddRange(names);
-		buffer.AddRange(new byte[512 - sizeof(int) - names.Length]);
+		byte[] products = ProductsSTR.ToUTF8(512 - sizeof(int));
+		buffer.AddRange(BitConverter.GetBytes(products.Length));
+		buffer.AddRange(products);
+		buffer.AddRange(new byte[512 - sizeof(int) - products.Length]);
 		return buffer.ToArray();
 	}
 }

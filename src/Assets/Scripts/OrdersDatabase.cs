@@ -58,11 +58,11 @@ public class OrdersDatabase : MonoBehaviour
 		{
 			long mid = (left + right) / 2;
 
-			long leftID = BitConverter.ToInt64(Read(sizeof(long) * 2 + mid * OrderData.DataSize, sizeof(long)), 0);
+			long midID = BitConverter.ToInt64(Read(sizeof(long) * 2 + mid * OrderData.DataSize, sizeof(long)), 0);
 
-			if (id == leftID) return sizeof(long) * 2 + mid * OrderData.DataSize;
+			if (id == midID) return sizeof(long) * 2 + mid * OrderData.DataSize;
 
-			if (id < leftID) right = mid - 1;
+			if (id < midID) right = mid - 1;
 			else left = mid + 1;
 		}
 

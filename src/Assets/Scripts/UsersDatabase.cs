@@ -120,11 +120,11 @@ public class UsersDatabase : MonoBehaviour
 		{
 			long mid = (left + right) / 2;
 
-			long leftID = BitConverter.ToInt64(Read(sizeof(long) * 2 + mid * UserData.DataSize, sizeof(long)), 0);
+			long midID = BitConverter.ToInt64(Read(sizeof(long) * 2 + mid * UserData.DataSize, sizeof(long)), 0);
 			
-			if (id == leftID) return sizeof(long) * 2 + mid * UserData.DataSize;
+			if (id == midID) return sizeof(long) * 2 + mid * UserData.DataSize;
 			
-			if (id < leftID) right = mid - 1;
+			if (id < midID) right = mid - 1;
 			else left = mid + 1;
 		}
 

@@ -12,24 +12,24 @@ public class VisitData
 	public long Timestamp { get; set; }
 	public int WillStayTimeOnMin { get; set; }
 
-	public VisitData Init(long id, string ownerName, string phone, string other, long timestamp, int time)
+	public VisitData Init(long id, string guestName, string phone, string other, long timestamp, int time)
 	{
 		ID = id;
-		GuestName = ownerName;
+		GuestName = guestName;
 		GuestPhoneNumber = phone;
 		OtherInformation = other;
 		Timestamp = timestamp;
 		WillStayTimeOnMin = time;
 		return this;
 	}
-	public VisitData Init(long id, string ownerName, string phone, string other, DateTime time, int minSec)
+	public VisitData Init(long id, string guestName, string phone, string other, DateTime time, int minutes)
 	{
 		ID = id;
-		GuestName = ownerName;
+		GuestName = guestName;
 		GuestPhoneNumber = phone;
 		OtherInformation = other;
 		Timestamp = time.Ticks;
-		WillStayTimeOnMin = minSec;
+		WillStayTimeOnMin = minutes;
 		return this;
 	}
 
@@ -39,12 +39,12 @@ public class VisitData
 		{
 			ID = BitConverter.ToInt64(buffer, index),
 		};
-		int size = BitConverter.ToInt32(buffer, sizeof(long) + index);
-		visit.GuestName = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + index, size);
-		int size2 = BitConverter.ToInt32(buffer, sizeof(long) + 256 + index);
-		visit.GuestPhoneNumber = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + 256 + index, size2);
-		int size3 = BitConverter.ToInt32(buffer, sizeof(long) + 256 * 2 + index);
-		visit.OtherInformation = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + 256 * 2 + index, size3);
+		int nameSize = BitConverter.ToInt32(buffer, sizeof(long) + index);
+		visit.GuestName = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + index, nameSize);
+		int phoneSize = BitConverter.ToInt32(buffer, sizeof(long) + 256 + index);
+		visit.GuestPhoneNumber = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + 256 + index, phoneSize);
+		int otherSize = BitConverter.ToInt32(buffer, sizeof(long) + 256 * 2 + index);
+		visit.OtherInformation = System.Text.Encoding.UTF8.GetString(buffer, sizeof(long) + sizeof(int) + 256 * 2 + index, otherSize);
 		visit.Timestamp = BitConverter.ToInt64(buffer, sizeof(long) + 512 * 2 + index);
 		visit.WillStayTimeOnMin = BitConverter.ToInt32(buffer, sizeof(long) * 2 + 512 * 2 + index);
 
@@ -55,18 +55,18 @@ public class VisitData
 	{
 		List<byte> buffer = new List<byte>(DataSize);
 		buffer.AddRange(BitConverter.GetBytes(ID));
-		byte[] email = GuestName.ToUTF8(256 - sizeof(int));
-		buffer.AddRange(BitConverter.GetBytes(email.Length));
-		buffer.AddRange(email);
-		buffer.AddRange(new byte[256 - sizeof(int) - email.Length]);
-		byte[] u_name = GuestPhoneNumber.ToUTF8(256 - sizeof(int));
-		buffer.AddRange(BitConverter.GetBytes(u_name.Length));
-		buffer.AddRange(u_name);
-		buffer.AddRange(new byte[256 - sizeof(int) - u_name.Length]);
-		byte[] password = OtherInformation.ToUTF8(512 - sizeof(int));
-		buffer.AddRange(BitConverter.GetBytes(password.Length));
-		buffer.AddRange(password);
-		buffer.AddRange(new byte[512 - sizeof(int) - password.Length]);
+		byte[] guestName = GuestName.ToUTF8(256 - sizeof(int));
+		buffer.AddRange(BitConverter.GetBytes(guestName.Length));
+		buffer.AddRange(guestName);
+		buffer.AddRange(new byte[256 - sizeof(int) - guestName.Length]);
+		byte[] phoneNumber = GuestPhoneNumber.ToUTF8(256 - sizeof(int));
+		buffer.AddRange(BitConverter.GetBytes(phoneNumber.Length));
+		buffer.AddRange(phoneNumber);
+		buffer.AddRange(new byte[256 - sizeof(int) - phoneNumber.Length]);
+		byte[] otherInformation = OtherInformation.ToUTF8(512 - sizeof(int));
+		buffer.AddRange(BitConverter.GetBytes(otherInformation.Length));
+		buffer.AddRange(otherInformation);
+		buffer.AddRange(new byte[512 - sizeof(int) - otherInformation.Length]);
 		buffer.AddRange(BitConverter.GetBytes(Timestamp));
 		buffer.AddRange(BitConverter.GetBytes(WillStayTimeOnMin));
 		buffer.AddRange(new byte[sizeof(int)]);
