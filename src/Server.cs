@@ -217,7 +217,7 @@ public class Server : MonoBehaviour
                                 int index_3 = 2;
                                 int size_3;
 
-                                long userid_2 = onlineUsers[connection];
+                                long previousId = onlineUsers[connection];
 
                                 size_3 = System.BitConverter.ToInt32(buffer, index_3);
                                 index_3 += 4;
@@ -240,10 +240,10 @@ public class Server : MonoBehaviour
                                     index_3 = CopyBuffer(userData_2.Serialize(), sendBuffer, index_3);
                                     Send(sendBuffer, index_3, host, connection, ReliableChannel);
 
-                                    var user_1 = UsersDatabase.FindUser(userid_2);
+                                    var previousUser = UsersDatabase.FindUser(previousId);
 
-                                    if (user_1.Provider == ProviderType.Guest)
-                                        UsersDatabase.RemoveUser(userid_2);
+                                    if (previousUser.Provider == ProviderType.Guest)
+                                        UsersDatabase.RemoveUser(previousId);
                                 }
                                 else
                                 {
@@ -317,7 +317,7 @@ public class Server : MonoBehaviour
                                     int index_5 = 2;
                                     int size_5;
 
-                                    long userid_4 = onlineUsers_2[connection];
+                                    long previousId = onlineUsers_2[connection];
 
                                     size_5 = System.BitConverter.ToInt32(buffer, index_5);
                                     index_5 += 4;
@@ -341,14 +341,14 @@ public class Server : MonoBehaviour
                                             index_5 = CopyBuffer(user_3.Serialize(), sendBuffer, index_5);
                                             Send(sendBuffer, index_5, host, connection, ReliableChannel);
 
-                                            var user_1 = UsersDatabase.FindUser(userid_4);
+                                            var previousUser = UsersDatabase.FindUser(previousId);
 
-                                            if (user_1.Provider == ProviderType.Guest)
-                                                UsersDatabase.RemoveUser(userid_4);
+                                            if (previousUser.Provider == ProviderType.Guest)
+                                                UsersDatabase.RemoveUser(previousId);
                                         }
                                         else
                                         {
-                                            user_3 = UsersDatabase.FindUser(userid_4);
+                                            user_3 = UsersDatabase.FindUser(previousId);
                                             if (user_3 != null)
                                             {
                                                 user_3.Provider = ProviderType.Facebook;
@@ -377,7 +377,7 @@ public class Server : MonoBehaviour
                                     int index_5 = 2;
                                     int size_5;
 
-                                    long userid_4 = onlineUsers_2[connection];
+                                    long previousId = onlineUsers_2[connection];
 
                                     size_5 = System.BitConverter.ToInt32(buffer, index_5);
                                     index_5 += 4;
@@ -401,14 +401,14 @@ public class Server : MonoBehaviour
                                             index_5 = CopyBuffer(user_3.Serialize(), sendBuffer, index_5);
                                             Send(sendBuffer, index_5, host, connection, ReliableChannel);
 
-                                            var user_1 = UsersDatabase.FindUser(userid_4);
+                                            var previousUser = UsersDatabase.FindUser(previousId);
 
-                                            if (user_1.Provider == ProviderType.Guest)
-                                                UsersDatabase.RemoveUser(userid_4);
+                                            if (previousUser.Provider == ProviderType.Guest)
+                                                UsersDatabase.RemoveUser(previousId);
                                         }
                                         else
                                         {
-                                            user_3 = UsersDatabase.FindUser(userid_4);
+                                            user_3 = UsersDatabase.FindUser(previousId);
                                             if (user_3 != null)
                                             {
                                                 user_3.Provider = ProviderType.Google;
@@ -459,28 +459,28 @@ public class Server : MonoBehaviour
                 }
             case ReceiveMessageType.GetFriendInfo:
                 {
-                    long userid_4 = System.BitConverter.ToInt64(buffer, 1);
-                    Debug.Log($"Get Friend Info {userid_4}");
-                    UserData user_3 = UsersDatabase.FindUser(userid_4);
-                    if (user_3 != null)
+                    long userid = System.BitConverter.ToInt64(buffer, 1);
+                    Debug.Log($"Get Friend Info {userid}");
+                    UserData user = UsersDatabase.FindUser(userid);
+                    if (user != null)
                     {
                         int index = 0;
                         byte[] _bytes;
 
                         sendBuffer[index++] = (byte)SendMessageType.GetFriendInfo;
 
-                        index = CopyBuffer(System.BitConverter.GetBytes(user_3.ID), sendBuffer, index);
+                        index = CopyBuffer(System.BitConverter.GetBytes(user.ID), sendBuffer, index);
 
-                        _bytes = Encoding.UTF8.GetBytes(user_3.Nickname);
+                        _bytes = Encoding.UTF8.GetBytes(user.Nickname);
                         index = CopyBuffer(System.BitConverter.GetBytes(_bytes.Length), sendBuffer, index);
                         index = CopyBuffer(_bytes, sendBuffer, index);
 
-                        index = CopyBuffer(System.BitConverter.GetBytes(user_3.Level), sendBuffer, index);
+                        index = CopyBuffer(System.BitConverter.GetBytes(user.Level), sendBuffer, index);
 
-                        if (Listeners.ContainsKey(user_3.ID))
+                        if (Listeners.ContainsKey(user.ID))
                         {
                             sendBuffer[index++] = System.Convert.ToByte(true);
-                            _bytes = Encoding.UTF8.GetBytes(Listeners[user_3.ID].Item3);
+                            _bytes = Encoding.UTF8.GetBytes(Listeners[user.ID].Item3);
                         }
                         else
                         {
@@ -490,7 +490,7 @@ public class Server : MonoBehaviour
 
                         index = CopyBuffer(System.BitConverter.GetBytes(_bytes.Length), sendBuffer, index);
                         index = CopyBuffer(_bytes, sendBuffer, index);
-                        sendBuffer[index++] = (byte)user_3.CountryCode;
+                        sendBuffer[index++] = (byte)user.CountryCode;
                         Send(sendBuffer, index, host, connection, ReliableChannel);
                     }
 
@@ -634,11 +634,11 @@ public class Server : MonoBehaviour
             case ReceiveMessageType.UpdateUser:
                 {
                     UserData user = UserData.Deserialize(buffer, 1);
-                    var user_1 = UsersDatabase.FindUser(user.ID);
-                    if (user_1 != null && IsSignedIn(host, connection, user.ID))
+                    var oldUser = UsersDatabase.FindUser(user.ID);
+                    if (oldUser != null && IsSignedIn(host, connection, user.ID))
                     {
                         user.LastActionTime = System.DateTime.Now;
-                        LeaderboardsDatabase.AddRatting(user.ID, user.Stats.KillCount - user_1.Stats.KillCount);
+                        LeaderboardsDatabase.AddRatting(user.ID, user.Stats.KillCount - oldUser.Stats.KillCount);
                         UsersDatabase.UpdateUser(user);
                     }
                     break;
@@ -660,9 +660,9 @@ public class Server : MonoBehaviour
                             server = Listeners[userid].Item3;
 
                         sendBuffer[index++] = System.Convert.ToByte(online);
-                        byte[] b_2 = Encoding.UTF8.GetBytes(server);
-                        index = CopyBuffer(System.BitConverter.GetBytes(b_2.Length), sendBuffer, index);
-                        index = CopyBuffer(b_2, sendBuffer, index);
+                        byte[] serverBytes = Encoding.UTF8.GetBytes(server);
+                        index = CopyBuffer(System.BitConverter.GetBytes(serverBytes.Length), sendBuffer, index);
+                        index = CopyBuffer(serverBytes, sendBuffer, index);
 
                         user.Login = "";
                         user.Password = "";
@@ -820,8 +820,8 @@ public class Server : MonoBehaviour
 
                             size = System.BitConverter.ToInt32(buffer, index);
                             index += 4;
-                            string s1 = Encoding.UTF8.GetString(buffer, index, size);
-                            var users = UsersDatabase.FindUsersByName(s1, userid);
+                            string name = Encoding.UTF8.GetString(buffer, index, size);
+                            var users = UsersDatabase.FindUsersByName(name, userid);
 
                             index = 0;
                             sendBuffer[index++] = (byte)SendMessageType.FindUserResult;
@@ -872,8 +872,7 @@ public class Server : MonoBehaviour
             sendBuffer[index++] = System.Convert.ToByte(true);
 
             //User.Server
-            string bah = "";
-            _bytes = Encoding.UTF8.GetBytes(bah);
+            _bytes = Encoding.UTF8.GetBytes("");
             index = CopyBuffer(System.BitConverter.GetBytes(_bytes.Length), sendBuffer, index);
             index = CopyBuffer(_bytes, sendBuffer, index);
 
@@ -915,8 +914,7 @@ public class Server : MonoBehaviour
             sendBuffer[index++] = System.Convert.ToByte(false);
 
             //User.Server
-            string bah = "";
-            _bytes = Encoding.UTF8.GetBytes(bah);
+            _bytes = Encoding.UTF8.GetBytes("");
             index = CopyBuffer(System.BitConverter.GetBytes(_bytes.Length), sendBuffer, index);
             index = CopyBuffer(_bytes, sendBuffer, index);
 
@@ -977,8 +975,7 @@ public class Server : MonoBehaviour
 
     public async Task<string> RequestAsync(string url)
     {
-        var api = WebRequest.Create(url).GetResponseAsync();
-        using var response = await api;
+        using var response = await WebRequest.Create(url).GetResponseAsync();
         var block = new byte[1024];
         int readbyte;
 

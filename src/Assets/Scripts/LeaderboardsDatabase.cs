@@ -63,11 +63,11 @@ public class LeaderboardsDatabase : MonoBehaviour
 		Write(BitConverter.GetBytes(leaderboard.Count), offset);
 		offset += sizeof(int);
 
-		foreach (Leaderboard.Node param in leaderboard)
+		foreach (Leaderboard.Node node in leaderboard)
 		{
-			Write(BitConverter.GetBytes(param.UserID), offset);
+			Write(BitConverter.GetBytes(node.UserID), offset);
 			offset += sizeof(long);
-			Write(BitConverter.GetBytes(param.ratting), offset);
+			Write(BitConverter.GetBytes(node.ratting), offset);
 			offset += sizeof(int);
 		}
 

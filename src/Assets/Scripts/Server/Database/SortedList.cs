@@ -98,9 +98,9 @@ public class SortedList
             if (user.CompareTo(listSortedByUserNickNames[middle]) == 0)
                 return middle;
             else if(user.CompareTo(listSortedByUserNickNames[middle]) == -1)
-                right = middle = middle - 1;
+                right = middle - 1;
             else
-                left = middle = middle + 1;
+                left = middle + 1;
         }
         return (left + right) / 2 + 1;
     }
