@@ -211,11 +211,11 @@ public class UserData
 
     public bool HasWeapon(int index)
     {
-        return ((Weapons[index / 8] & (byte)(1 << (index % 8))) > 0);
+        return ((Weapons[index / 8] & (1 << (index % 8))) > 0);
     }
     public void AddWeapon(int index)
     {
-        Weapons[index / 8] = (byte)(Weapons[index / 8] | (byte)(1 << (index % 8)));
+        Weapons[index / 8] = (byte)(Weapons[index / 8] | (1 << (index % 8)));
     }
 
     public static int DataSize { get { return 581; } }
