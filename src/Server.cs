@@ -788,7 +788,7 @@ public class Server : MonoBehaviour
 
                             if (Listeners.ContainsKey(userid))
                             {
-                                int title = System.BitConverter.ToInt32(buffer, index);
+                                int star = System.BitConverter.ToInt32(buffer, index);
                                 index += 4;
 
                                 int size = System.BitConverter.ToInt32(buffer, index);
@@ -797,7 +797,7 @@ public class Server : MonoBehaviour
                                 string message = Encoding.UTF8.GetString(buffer, index, size);
                                 index += 4;
 
-                                FeedbackData feedbackData = new FeedbackData().Init(FeedbacksDatabase.GenerateID, userid, title, message);
+                                FeedbackData feedbackData = new FeedbackData().Init(FeedbacksDatabase.GenerateID, userid, star, message);
                                 FeedbacksDatabase.AddFeedback(feedbackData);
                                 Debug.Log(feedbackData);
                             }
